@@ -105,7 +105,7 @@ namespace QuavoVel
 
             // Configuration file path
             String currentDirectory = new FileInfo(Assembly.GetEntryAssembly().Location).Directory.ToString();
-            this.configurationPath = currentDirectory + "\\EPBatchFacility.xml";
+            this.configurationPath = Path.Combine(currentDirectory, "EPBatchFacility.xml");
         }
 
         private void CreateTables()
