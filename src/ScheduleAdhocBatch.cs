@@ -20,8 +20,7 @@ namespace QuavoVel
             Int32 exitStatus = (Int32)ReturnCode.CANNOT_COMPLETE;
 
             // Five arguments are required and a sixth is optional; any arguments past the sixth
-            // are ignored, and with seven or more the once-only value is not read and defaults to
-            // "T".
+            // are ignored.
             if (args.Length >= 5)
             {
                 try
@@ -80,9 +79,9 @@ namespace QuavoVel
             ScheduleAdhocBatch.jobGroup = args[3].Trim();
             ScheduleAdhocBatch.jobName = args[4].Trim();
 
-            // Only exactly six arguments supply the once-only flag; otherwise it defaults to "T",
+            // The sixth argument, when given, is the once-only flag; otherwise it defaults to "T",
             // which is stored as 1 in ONCE_ONLY.
-            if (args.Length == 6)
+            if (args.Length >= 6)
             {
                 this.onceOnly = args[5].Trim().ToUpper();
             }

@@ -73,6 +73,10 @@ namespace QuavoVel.Tests
             Assert.Equal(CannotComplete, Run("epbatch", this.dataSource, "LIST", "NIGHTLY", "REPORT1"));
             Assert.Equal(CannotComplete, Run("epbatch", this.dataSource, "ADD", "NIGHTLY", "REPORT1", "Y"));
             Assert.Equal("", this.QueueRows());
+
+            // Arguments past the sixth are ignored; the sixth is still the once-only flag.
+            Assert.Equal(Completed, Run("epbatch", this.dataSource, "ADD", "NIGHTLY", "REPORT1", "F", "extra"));
+            Assert.Equal("NIGHTLY|REPORT1|0", this.QueueRows());
         }
 
         [Fact]
