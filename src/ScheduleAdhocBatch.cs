@@ -103,8 +103,8 @@ namespace QuavoVel
             }
 
             // Configuration file path
-            String currentDirectory = new FileInfo(Assembly.GetEntryAssembly().Location).Directory.ToString();
-            this.configurationPath = Path.Combine(currentDirectory, "EPBatchFacility.xml");
+            String programDirectory = new FileInfo(Assembly.GetEntryAssembly().Location).Directory.ToString();
+            this.configurationPath = Path.Combine(programDirectory, "EPBatchFacility.xml");
         }
 
         private void CreateTables()
