@@ -42,9 +42,7 @@ namespace QuavoVel
 
             // Any status other than the two negative codes falls to the default branch and reports
             // success, so a new failure code must get its own case here.
-            ReturnCode code = (ReturnCode)exitStatus;
-
-            switch (code)
+            switch ((ReturnCode)exitStatus)
             {
                 case ReturnCode.ARGUMENT_MISSING:
                     Console.WriteLine("Usage: [user] [data source] [action] [job group] [job name] [once only]");
